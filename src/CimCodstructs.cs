@@ -43,7 +43,7 @@ internal class AsyncOperationObserver : IObserver<CimMethodResultBase>, IDisposa
         {
             // a streamed result is a partial result that gets accumulated 
             // and returned once the operation has completed.
-            if (string.Equals(streamedResult.ItemName, "STREAMED_ITEM_NAME", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(streamedResult.ParameterName, "STREAMED_ITEM_NAME", StringComparison.OrdinalIgnoreCase))
                 instances.AddRange((CimInstance[])streamedResult.ItemValue);
         }
 
