@@ -142,7 +142,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
 
                 CimInstance instance = cimSession.GetInstance(string.Format(@namespace, requestInfo.Destination), processInstance);
 
-                CimOperationOptions ope = new CimOperationOptions();
+                CimOperationOptions ope = CreateOperationOptions();
                 // Streaming must be on so that partial results reach AsyncOperationObserver.OnNext
                 // as CimMethodStreamedResult.
                 ope.EnableMethodResultStreaming = true;
