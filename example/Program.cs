@@ -38,6 +38,9 @@ namespace DraroTec.ManagementEndpoint.Example
                 call.WriteMessage(0, "Backing up " + call.Instance.CimInstanceProperties["Name"].Value);
                 call.WriteProgress("Backup", "Copying", "half done", 50, 2);
                 call.StreamItem("STREAMED_ITEM_NAME", services.ToArray());
+                CimInstance output = new CimInstance("Demo_RequestOutput");
+                output.CimInstanceProperties.Add(CimProperty.Create("RequestState", (ushort)RequestStateEnum.Completed, CimType.UInt16, CimFlags.None));
+                call.OutParameters.Add(CimMethodParameter.Create("CimOutputInstance", output, CimFlags.None));
                 return 0u;
             });
             CimServer.AddAccount("operator", "Passw0rd");
@@ -65,7 +68,11 @@ namespace DraroTec.ManagementEndpoint.Example
                 CimManager.InvokeMethod("Demo_Service", ns, "StopService", request, response, spooler);
                 Console.WriteLine("  returned {0}; Spooler is now {1}", response.Data[0], services[0].CimInstanceProperties["State"].Value);
             });
-            Run("InvokeMethodAsync Backup on Spooler", () => CimManager.InvokeMethodAsync("Demo_Service", ns, "Backup", request, spooler));
+            Run("InvokeMethodAsync Backup on Spooler", () =>
+            {
+                List<CimInstance> streamed = CimManager.InvokeMethodAsync("Demo_Service", ns, "Backup", request, spooler);
+                Console.WriteLine("  streamed {0} instances", streamed.Count);
+            });
             Run("RequestGuidCreator.CreateRequestGuid", () =>
             {
                 CimInstance guid = CimManager.RequestGuidCreator.CreateRequestGuid();

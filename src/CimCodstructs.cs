@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using Microsoft.Management.Infrastructure;
 using Microsoft.Management.Infrastructure.Options;
@@ -18,6 +20,7 @@ internal class AsyncOperationObserver : IObserver<CimMethodResultBase>, IDisposa
     /// reports one is treated as failed.
     /// </summary>
     private RequestStateEnum requestState = RequestStateEnum.Failed;
+    private Exception error;
     private bool disposed;
 
     public void OnCompleted()
@@ -27,8 +30,10 @@ internal class AsyncOperationObserver : IObserver<CimMethodResultBase>, IDisposa
 
     public void OnError(Exception error)
     {
-        // If the method invocation results in an error, writes the error message.
+        // If the method invocation results in an error, writes the error message and keeps the
+        // error for GetResult.
         Console.WriteLine("Error: {0}", error.Message);
+        this.error = error;
         // The event must be set on error too, otherwise GetResult would wait forever.
         completedEvent.Set();
     }
@@ -56,10 +61,11 @@ internal class AsyncOperationObserver : IObserver<CimMethodResultBase>, IDisposa
             cimReturn = r.OutParameters["CimOutputInstance"];
             if (cimReturn != null)
                 cimOutput = (CimInstance)cimReturn.Value;
-            // When both out parameters are present, the later one wins.
+            // When both out parameters are present, the later one wins; of the plural one's
+            // instances, the last.
             cimReturn = r.OutParameters["CimOutputInstances"];
             if (cimReturn != null)
-                cimOutput = (CimInstance)cimReturn.Value;
+                cimOutput = ((CimInstance[])cimReturn.Value)?.LastOrDefault();
 
             if (cimOutput != null)
             {
@@ -75,12 +81,14 @@ internal class AsyncOperationObserver : IObserver<CimMethodResultBase>, IDisposa
     }
 
     /// <summary>
-    /// Blocks with no timeout until OnCompleted or OnError runs. The list returned is the
-    /// observer's own, not a copy.
+    /// Blocks with no timeout until OnCompleted or OnError runs, then throws the error that OnError
+    /// received. The list returned is the observer's own, not a copy.
     /// </summary>
     public void GetResult(out List<CimInstance> response, out RequestStateEnum state)
     {
         completedEvent.Wait();
+        if (error != null)
+            ExceptionDispatchInfo.Throw(error);
         response = instances;
         state = requestState;
     }

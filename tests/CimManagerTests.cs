@@ -80,12 +80,14 @@ namespace DraroTec.ManagementEndpoint.Tests
                 CimMethodParameter.Create("B", 3, CimFlags.None)
             };
             ResponseBuilder response = new ResponseBuilder();
+            int open = CimServer.OpenSessions;
 
             CimManager.InvokeStaticMethod("T_Calc", Namespace, "Add", new DraroTecRequest(), response, parameters);
             Assert.Equal(new object[] { 5 }, response.Data);
 
             Exception missing = Assert.Throws<Exception>(() => CimManager.InvokeStaticMethod("T_Calc", Namespace, "Subtract", new DraroTecRequest(), response, parameters));
             Assert.Contains("Methodname : Subtract   Classname: T_Calc", missing.Message);
+            Assert.Equal(open, CimServer.OpenSessions);
         }
 
         [Fact]
@@ -95,39 +97,50 @@ namespace DraroTec.ManagementEndpoint.Tests
             Hold("T_Service", "Audio", 9u);
             CimServer.AddMethod("T_Service", "StopService", call => call.Instance.CimInstanceProperties["Data"].Value);
             ResponseBuilder response = new ResponseBuilder();
+            int open = CimServer.OpenSessions;
 
             CimManager.InvokeMethod("T_Service", Namespace, "StopService", new DraroTecRequest(), response, KeyOf("Audio"));
             Assert.Equal(new object[] { 9 }, response.Data);
 
             Exception missing = Assert.Throws<Exception>(() => CimManager.InvokeMethod("T_Service", Namespace, "StopService", new DraroTecRequest(), response, KeyOf("Fax")));
             Assert.Contains("Methodname : StopService", missing.Message);
+            Assert.Equal(open, CimServer.OpenSessions);
         }
 
         [Fact]
-        public void InvokeMethodAsyncWritesThroughOperationCallbacksAndEndsWhenTheMethodThrows()
+        public void InvokeMethodAsyncReturnsTheStreamedInstancesOfACompletedRequestAndThrowsOtherwise()
         {
-            Hold("T_Job", "Backup", 0u);
+            Hold("T_Job", "Backup", 0u, "root\\host1");
             CimServer.AddMethod("T_Job", "Run", call =>
             {
                 call.WriteMessage(1, "backup started");
                 call.WriteProgress("Backup", "copying", "half done", 50, 3);
+                call.StreamItem("STREAMED_ITEM_NAME", new[] { new CimInstance("T_File") });
+                call.OutParameters.Add(CimMethodParameter.Create("CimOutputInstance", Reporting(RequestStateEnum.Completed), CimFlags.None));
                 return 0u;
             });
             CimServer.AddMethod("T_Job", "Crash", call => throw new InvalidOperationException("backup crashed"));
+            CimServer.AddMethod("T_Job", "Silent", call => 0u);
+            DraroTecRequest request = new DraroTecRequest { Destination = "host1" };
+            int open = CimServer.OpenSessions;
             StringWriter console = new StringWriter();
             TextWriter original = Console.Out;
             Console.SetOut(console);
             try
             {
-                CimManager.InvokeMethodAsync("T_Job", Namespace, "Run", new DraroTecRequest(), KeyOf("Backup"));
-                Task crash = Task.Run(() => CimManager.InvokeMethodAsync("T_Job", Namespace, "Crash", new DraroTecRequest(), KeyOf("Backup")));
-                Assert.True(crash.Wait(TimeSpan.FromSeconds(10)));
+                List<CimInstance> files = CimManager.InvokeMethodAsync("T_Job", "root\\{0}", "Run", request, KeyOf("Backup"));
+                Assert.Equal("T_File", Assert.Single(files).CimSystemProperties.ClassName);
+                Task crash = Task.Run(() => CimManager.InvokeMethodAsync("T_Job", "root\\{0}", "Crash", request, KeyOf("Backup")));
+                Assert.Contains("backup crashed", Assert.Throws<AggregateException>(() => crash.Wait(TimeSpan.FromSeconds(10))).InnerException.Message);
+                Exception silent = Assert.Throws<Exception>(() => CimManager.InvokeMethodAsync("T_Job", "root\\{0}", "Silent", request, KeyOf("Backup")));
+                Assert.Contains("Request state: Failed", silent.Message);
             }
             finally
             {
                 Console.SetOut(original);
             }
 
+            Assert.Equal(open, CimServer.OpenSessions);
             Assert.Contains("Channel 1: backup started", console.ToString());
             Assert.Contains("copying half done 50% 3s", console.ToString());
             Assert.Contains("Error: backup crashed", console.ToString());
@@ -143,7 +156,7 @@ namespace DraroTec.ManagementEndpoint.Tests
                 call.StreamItem("OtherItems", new[] { new CimInstance("T_Row") });
                 call.StreamItem("STREAMED_ITEM_NAME", new[] { new CimInstance("T_Row") });
                 call.OutParameters.Add(CimMethodParameter.Create("CimOutputInstance", Reporting(RequestStateEnum.Failed), CimFlags.None));
-                call.OutParameters.Add(CimMethodParameter.Create("CimOutputInstances", Reporting(RequestStateEnum.Completed), CimFlags.None));
+                call.OutParameters.Add(CimMethodParameter.Create("CimOutputInstances", new[] { Reporting(RequestStateEnum.Completed) }, CimFlags.None));
                 return 0u;
             });
             CimServer.AddMethod("T_Export", "Silent", call => 0u);
@@ -182,14 +195,16 @@ namespace DraroTec.ManagementEndpoint.Tests
         }
 
         /// <summary>
-        /// Puts an instance of className into the server, keyed by Name, with one more property.
+        /// Puts an instance of className into the server, keyed by Name, with one more property,
+        /// in namespaceName or else in Namespace.
         /// </summary>
-        private static CimInstance Hold(string className, string name, object data)
+        private static CimInstance Hold(string className, string name, object data, string namespaceName = null)
         {
-            CimInstance instance = new CimInstance(className, Namespace);
+            namespaceName = namespaceName ?? Namespace;
+            CimInstance instance = new CimInstance(className, namespaceName);
             instance.CimInstanceProperties.Add(CimProperty.Create("Name", name, CimFlags.Key));
             instance.CimInstanceProperties.Add(CimProperty.Create("Data", data, CimFlags.None));
-            CimServer.AddInstance(Namespace, instance);
+            CimServer.AddInstance(namespaceName, instance);
             return instance;
         }
 

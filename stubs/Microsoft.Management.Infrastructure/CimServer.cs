@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Microsoft.Management.Infrastructure.Options;
 
 namespace Microsoft.Management.Infrastructure.StandIn
@@ -22,6 +23,15 @@ namespace Microsoft.Management.Infrastructure.StandIn
         private static readonly Dictionary<string, List<CimInstance>> instances = new Dictionary<string, List<CimInstance>>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, CimServerMethod> methods = new Dictionary<string, CimServerMethod>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<string, string> accounts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static int openSessions;
+
+        /// <summary>
+        /// The sessions created and not yet disposed.
+        /// </summary>
+        public static int OpenSessions
+        {
+            get { return openSessions; }
+        }
 
         public static void AddInstance(string namespaceName, CimInstance instance)
         {
@@ -50,6 +60,11 @@ namespace Microsoft.Management.Infrastructure.StandIn
             {
                 accounts[userName] = password;
             }
+        }
+
+        internal static void CountSessions(int change)
+        {
+            Interlocked.Add(ref openSessions, change);
         }
 
         internal static bool HoldsAccount(string userName, string password)

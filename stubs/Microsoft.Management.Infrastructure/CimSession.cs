@@ -11,7 +11,7 @@ using Microsoft.Management.Infrastructure.StandIn;
 
 namespace Microsoft.Management.Infrastructure
 {
-    public class CimSession
+    public class CimSession : IDisposable
     {
         /// <summary>
         /// The WQL that the server evaluates: SELECT * FROM Class, optionally with
@@ -22,11 +22,13 @@ namespace Microsoft.Management.Infrastructure
             RegexOptions.IgnoreCase);
 
         private readonly CimCredential credential;
+        private bool disposed;
 
         private CimSession(string computerName, CimCredential credential)
         {
             ComputerName = computerName;
             this.credential = credential;
+            CimServer.CountSessions(1);
         }
 
         public string ComputerName { get; }
@@ -100,6 +102,8 @@ namespace Microsoft.Management.Infrastructure
             return new CimAsyncMultipleResults<CimMethodResultBase>(next =>
             {
                 Authorize();
+                // As a server does, refuses a namespace that it does not hold.
+                CimServer.InstancesOf(namespaceName, instance.CimSystemProperties.ClassName);
                 Action<string, object> stream = null;
                 if (operationOptions.EnableMethodResultStreaming)
                 {
@@ -110,8 +114,21 @@ namespace Microsoft.Management.Infrastructure
             });
         }
 
+        /// <summary>
+        /// Closes the session; it can run no more operations.
+        /// </summary>
+        public void Dispose()
+        {
+            if (!disposed)
+            {
+                disposed = true;
+                CimServer.CountSessions(-1);
+            }
+        }
+
         private void Authorize()
         {
+            ObjectDisposedException.ThrowIf(disposed, this);
             if (credential != null && !CimServer.HoldsAccount(credential.UserName, credential.Password))
             {
                 throw new CimException(NativeErrorCode.AccessDenied, "Access denied to " + credential.UserName + " on " + ComputerName);

@@ -96,9 +96,9 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 {
                     return string.Empty;
                 }
-                // Other null types reach ChangeType with null, which returns null for reference
-                // types and throws for value types such as bool.
-                return Convert.ChangeType(property.Value, type);
+                // Other null types give null for reference types and the default of value types
+                // such as bool.
+                return type.IsValueType ? Activator.CreateInstance(type) : null;
             }
 
             return Convert.ChangeType(property.Value, type);

@@ -40,8 +40,8 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             {
                 string account = requestInfo.UserName;
 
-                // A name with no directory part gets a prefix so that GetDirectoryName returns a
-                // non-empty domain and GetFileName still yields the bare user name.
+                // A name with no directory part gets a prefix; GetFileName still yields the bare
+                // user name, and the domain is read from the name as given, so it stays empty.
                 if (string.IsNullOrWhiteSpace(Path.GetDirectoryName(account)))
                 {
                     account = "http://" + account;
@@ -55,7 +55,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 {
                     secureString.AppendChar(c);
                 }
-                string domain = Path.GetDirectoryName(account);
+                string domain = Path.GetDirectoryName(requestInfo.UserName);
                 CimCredential credential = new CimCredential(PasswordAuthenticationMechanism.Negotiate, domain, userName, secureString);
                 WSManSessionOptions sessionOptions = new WSManSessionOptions();
                 sessionOptions.AddDestinationCredentials(credential);
@@ -77,7 +77,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             try
             {
-                CimSession session = CreateCimSession(requestInfo);
+                using CimSession session = CreateCimSession(requestInfo);
                 CimMethodResult r = session.InvokeMethod(@namespace, className, methodName, parameters);
                 // The return value goes through its string form, so any numeric CIM return type
                 // can be converted.
@@ -95,7 +95,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             try
             {
-                CimSession cimSession = CreateCimSession(requestInfo);
+                using CimSession cimSession = CreateCimSession(requestInfo);
                 CimInstance processInstance = new CimInstance(className);
                 if (inputParameters != null)
                 {
@@ -120,7 +120,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             }
         }
 
-        public static void InvokeMethodAsync(
+        public static List<CimInstance> InvokeMethodAsync(
             string className,
             string @namespace,
             string methodName,
@@ -130,7 +130,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         {
             try
             {
-                CimSession cimSession = CreateCimSession(requestInfo);
+                using CimSession cimSession = CreateCimSession(requestInfo);
                 CimInstance processInstance = new CimInstance(className);
                 if (inputParameters != null)
                 {
@@ -147,20 +147,25 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 // as CimMethodStreamedResult.
                 ope.EnableMethodResultStreaming = true;
 
-                IObservable<CimMethodResultBase> result = cimSession.InvokeMethodAsync(@namespace, instance, methodName, outputParameters, ope);
+                IObservable<CimMethodResultBase> result = cimSession.InvokeMethodAsync(string.Format(@namespace, requestInfo.Destination), instance, methodName, outputParameters, ope);
 
                 List<CimInstance> response = new List<CimInstance>();
                 RequestStateEnum state = RequestStateEnum.Failed;
 
-                AsyncOperationObserver observer = new AsyncOperationObserver();
+                using AsyncOperationObserver observer = new AsyncOperationObserver();
                 // The subscription is disposed only after GetResult returns, so the operation is
                 // not cancelled early.
                 using (result.Subscribe(observer))
                 {
-                    // The collected instances and state are read here but then discarded; the
-                    // caller gets no result.
                     observer.GetResult(out response, out state);
                 }
+
+                // A request that never reported Completed has failed.
+                if (state == RequestStateEnum.Failed)
+                {
+                    throw new Exception($"Request state: {state}");
+                }
+                return response;
             }
             catch (Microsoft.Management.Infrastructure.CimException ciEx)
             {

@@ -46,8 +46,10 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                     throw new System.ComponentModel.Win32Exception();
                 }
             }
-            // The token is not disposed here; it stays open for as long as the handle is alive.
-            WindowsIdentity.RunImpersonated(token, callback);
+            using (token)
+            {
+                WindowsIdentity.RunImpersonated(token, callback);
+            }
         }
 
         #region Native methods
@@ -83,7 +85,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
 
 /// <summary>
 /// Checks credentials by trying an interactive logon. Only the success flag is returned, and the
-/// token handle is never closed.
+/// token handle is closed at once.
 /// </summary>
 internal class LogonValidator
 {
@@ -107,6 +109,10 @@ internal class LogonValidator
             // Catches only managed exceptions such as a failed P/Invoke load; a failed logon
             // returns false directly.
             return false;
+        }
+        finally
+        {
+            new SafeAccessTokenHandle(token).Dispose();
         }
     }
 }

@@ -110,15 +110,14 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                     scope.Options.Impersonation = ImpersonationLevel.Impersonate;
                 }
 
-                if (useComputerDomain)
+                if (useComputerDomain && computerDomain.Value != null)
                 {
-                    // Authority takes the form "\\DOMAIN". If the lookup failed, this becomes "\\"
-                    // alone.
-                    scope.Options.Authority = "\\" + computerDomain.Value;
+                    // Authority takes the form "ntlmdomain:DOMAIN"; if the lookup failed, none is set.
+                    scope.Options.Authority = "ntlmdomain:" + computerDomain.Value;
                 }
                 else if (!string.IsNullOrWhiteSpace(domain))
                 {
-                    scope.Options.Authority = "\\" + domain;
+                    scope.Options.Authority = "ntlmdomain:" + domain;
                 }
             }
             return scope;
