@@ -21,12 +21,12 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         /// </summary>
         internal static CimOperationOptions CreateOperationOptions()
         {
-            CimOperationOptions unverifiedOutput = new CimOperationOptions();
-            unverifiedOutput.WriteMessage = new WriteMessageCallback(OperationCallbacks.WriteMessage);
-            unverifiedOutput.WriteProgress = new WriteProgressCallback(OperationCallbacks.WriteProgress);
-            unverifiedOutput.WriteError = new WriteErrorCallback(OperationCallbacks.WriteError);
-            unverifiedOutput.PromptUser = new PromptUserCallback(OperationCallbacks.PromptUser);
-            return unverifiedOutput;
+            CimOperationOptions options = new CimOperationOptions();
+            options.WriteMessage = OperationCallbacks.WriteMessage;
+            options.WriteProgress = OperationCallbacks.WriteProgress;
+            options.WriteError = OperationCallbacks.WriteError;
+            options.PromptUser = OperationCallbacks.PromptUser;
+            return options;
         }
 
         /// <summary>
@@ -69,8 +69,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
 
         public static IEnumerable<CimInstance> QueryInstanceSync(CimSession session, string nameSpace, string filter)
         {
-            IEnumerable<CimInstance> unverifiedOutput = session.QueryInstances(nameSpace, QueryDialect, filter);
-            return unverifiedOutput;
+            return session.QueryInstances(nameSpace, QueryDialect, filter);
         }
 
         public static void InvokeStaticMethod(string className, string @namespace, string methodName, DraroTecRequest requestInfo, ResponseBuilder rpBuilder, CimMethodParametersCollection parameters = null)
@@ -142,12 +141,12 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
 
                 CimInstance instance = cimSession.GetInstance(string.Format(@namespace, requestInfo.Destination), processInstance);
 
-                CimOperationOptions ope = CreateOperationOptions();
+                CimOperationOptions options = CreateOperationOptions();
                 // Streaming must be on so that partial results reach AsyncOperationObserver.OnNext
                 // as CimMethodStreamedResult.
-                ope.EnableMethodResultStreaming = true;
+                options.EnableMethodResultStreaming = true;
 
-                IObservable<CimMethodResultBase> result = cimSession.InvokeMethodAsync(string.Format(@namespace, requestInfo.Destination), instance, methodName, outputParameters, ope);
+                IObservable<CimMethodResultBase> result = cimSession.InvokeMethodAsync(string.Format(@namespace, requestInfo.Destination), instance, methodName, outputParameters, options);
 
                 List<CimInstance> response = new List<CimInstance>();
                 RequestStateEnum state = RequestStateEnum.Failed;
