@@ -28,8 +28,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
 
             System.Management.ManagementScope scope = CreateScope(request, @namespace);
             System.Management.ObjectQuery query = new System.Management.ObjectQuery(wql);
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(request, @namespace, scope, query);
-            return searcher;
+            return new ManagementObjectSearcher(request, @namespace, scope, query);
         }
 
         public static System.Management.ManagementObject CreateObject(DraroTecRequest request, string wqlFilterPath, string @namespace)
@@ -40,8 +39,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             System.Management.ManagementScope scope = CreateScope(request, @namespace);
             scope.Connect();
             System.Management.ManagementPath objPath = new System.Management.ManagementPath(wqlFilterPath);
-            System.Management.ManagementObject obj = new System.Management.ManagementObject(scope, objPath, new System.Management.ObjectGetOptions());
-            return obj;
+            return new System.Management.ManagementObject(scope, objPath, new System.Management.ObjectGetOptions());
         }
         
         public static ManagementScope CreateScope(DraroTecRequest request, string @namespace)
@@ -100,12 +98,12 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                 scope.Options.Password = request.Password;
                 scope.Options.Timeout = new TimeSpan(0, 0, 20);
                 // Each WMI option is on unless its app setting parses as false.
-                scope.Options.EnablePrivileges = WmiAvailable(enablePrivilegesSetting);
-                if (WmiAvailable(packetPrivacySetting))
+                scope.Options.EnablePrivileges = IsOptionEnabled(enablePrivilegesSetting);
+                if (IsOptionEnabled(packetPrivacySetting))
                 {
                     scope.Options.Authentication = AuthenticationLevel.PacketPrivacy;
                 }
-                if (WmiAvailable(impersonateSetting))
+                if (IsOptionEnabled(impersonateSetting))
                 {
                     scope.Options.Impersonation = ImpersonationLevel.Impersonate;
                 }
@@ -141,12 +139,12 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
         /// <summary>
         /// A missing or unparsable setting returns true, so features are enabled by default.
         /// </summary>
-        private static bool WmiAvailable(string wmiValue)
+        private static bool IsOptionEnabled(string setting)
         {
-            bool cimResult;
-            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings[wmiValue], out cimResult))
+            bool enabled;
+            if (bool.TryParse(System.Configuration.ConfigurationManager.AppSettings[setting], out enabled))
             {
-                return cimResult;
+                return enabled;
             }
             return true;
         }
