@@ -57,8 +57,7 @@ internal class AsyncOperationObserver : IObserver<CimMethodResultBase>, IDisposa
         if (r != null && r.OutParameters != null)
         {
             CimInstance cimOutput = null;
-            CimMethodParameter cimReturn = null;
-            cimReturn = r.OutParameters["CimOutputInstance"];
+            CimMethodParameter cimReturn = r.OutParameters["CimOutputInstance"];
             if (cimReturn != null)
                 cimOutput = (CimInstance)cimReturn.Value;
             // When both out parameters are present, the later one wins; of the plural one's
@@ -121,7 +120,7 @@ internal class OperationCallbacks
     public static void WriteProgress(string activity, string currentOperation, string statusDescription, uint percentageCompleted, uint secondsRemaining)
     {
         Console.WriteLine("WriteProgress");
-        Console.WriteLine("{0} {1} {2}% {3}s", new object[] { currentOperation, statusDescription, percentageCompleted, secondsRemaining });
+        Console.WriteLine("{0} {1} {2}% {3}s", currentOperation, statusDescription, percentageCompleted, secondsRemaining);
     }
 
     public static CimResponseType WriteError(CimInstance instance)
