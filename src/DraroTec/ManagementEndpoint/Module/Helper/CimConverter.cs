@@ -119,8 +119,7 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
             // A null value passes the dot check and then throws here. Input shorter than 21
             // characters throws ArgumentOutOfRangeException.
             string dateTimePart = value.Substring(0, 21);
-            DateTime result = DateTime.ParseExact(dateTimePart, "yyyyMMddHHmmss.ffffff", null);
-            return result;
+            return DateTime.ParseExact(dateTimePart, "yyyyMMddHHmmss.ffffff", null);
         }
     }
 }

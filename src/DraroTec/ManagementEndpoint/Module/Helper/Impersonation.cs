@@ -97,12 +97,10 @@ internal class LogonValidator
 
     public bool TryLogon(string username, string domain, string password)
     {
-        bool result;
         IntPtr token = IntPtr.Zero;
         try
         {
-            result = LogonUser(username, domain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out token);
-            return result;
+            return LogonUser(username, domain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out token);
         }
         catch
         {
