@@ -139,14 +139,15 @@ namespace DraroTec.ManagementEndpoint.Module.Helper
                     }
                 }
 
-                CimInstance instance = cimSession.GetInstance(string.Format(@namespace, requestInfo.Destination), processInstance);
+                string fullNamespace = string.Format(@namespace, requestInfo.Destination);
+                CimInstance instance = cimSession.GetInstance(fullNamespace, processInstance);
 
                 CimOperationOptions options = CreateOperationOptions();
                 // Streaming must be on so that partial results reach AsyncOperationObserver.OnNext
                 // as CimMethodStreamedResult.
                 options.EnableMethodResultStreaming = true;
 
-                IObservable<CimMethodResultBase> result = cimSession.InvokeMethodAsync(string.Format(@namespace, requestInfo.Destination), instance, methodName, outputParameters, options);
+                IObservable<CimMethodResultBase> result = cimSession.InvokeMethodAsync(fullNamespace, instance, methodName, outputParameters, options);
 
                 List<CimInstance> response = new List<CimInstance>();
                 RequestStateEnum state = RequestStateEnum.Failed;
